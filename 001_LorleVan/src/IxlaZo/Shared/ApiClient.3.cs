@@ -211,7 +211,7 @@ namespace IxlaZo.Shared
         {
             try
             {
-                var builder = new UriBuilder(new Uri(new Uri(ApiEndpoints.BaseUrl), ApiEndpoints.AIConversations.List));
+                var builder = new UriBuilder(new Uri(new Uri(ApiEndpoints.BaseUrl), ApiEndpoints.AiConversations));
                 var qs = new List<string>();
                 if (!string.IsNullOrEmpty(sessionId)) qs.Add("sessionId=" + sessionId);
                 if (!string.IsNullOrEmpty(surface)) qs.Add("surface=" + surface);

@@ -2,6 +2,7 @@ namespace IxlaZo.Shared {
     using System;
     using System.ComponentModel;
     using System.Threading.Tasks;
+    using LorleVan.Core.Hosting;
 
     /// <summary>
     /// Provides a static global instance for session state and API client access.

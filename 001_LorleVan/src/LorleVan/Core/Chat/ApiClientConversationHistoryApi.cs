@@ -17,15 +17,15 @@ namespace LorleVan.Core.Chat
             get { return Global.ApiClient; }
         }
 
-        public Task<(List<AIConversationSummary> Conversations, bool IsSuccessful)> ListAsync(string surface)
+        public Task<(List<AIConversationSummary> Chats, bool Success)> ListAsync(string surface)
         {
             // The first argument is always null; only the surface filter varies.
-            return Client.GetUserConversationsAsync(null, surface);
+            return Client.GetAIConversationsAsync(null, surface);
         }
 
-        public Task<(AIConversation Conversation, bool IsSuccessful)> GetAsync(string sessionId)
+        public Task<(AIConversation? Conversation, bool Success)> GetAsync(string sessionId)
         {
-            return Client.GetUserConversationBySessionId(sessionId);
+            return Client.GetExistingAIConversationAsync(sessionId);
         }
 
         public Task<bool> RenameAsync(string sessionId, string title)

@@ -165,7 +165,7 @@ public static class ModelSourceMappingSemantics
     private static void ValidateBinding(ModelLabelBinding binding, ModelAssignmentField field, string sourceId, string levelIdentity, ICollection<ModelSourceMappingDiagnostic> diagnostics)
     {
         // These checks run in order, so only the first failing rule is reported for each binding.
-        if (binding == null || binding.Mode == ModelLabelBindingMode.None) diagnostics.Add(FieldError("binding_required", field, "Choose a binding mode.", sourceId, levelIdentity));
+        if (binding == null || binding.Mode == ModelLabelBindingMode.Unspecified) diagnostics.Add(FieldError("binding_required", field, "Choose a binding mode.", sourceId, levelIdentity));
         else if (!Enum.IsDefined(typeof(ModelLabelBindingMode), binding.Mode)) diagnostics.Add(FieldError("invalid_binding_mode", field, "The binding mode is not supported.", sourceId, levelIdentity));
         else if (binding.Mode == ModelLabelBindingMode.TypedValue && string.IsNullOrWhiteSpace(binding.Value)) diagnostics.Add(FieldError("typed_value_required", field, "Typed bindings require a non-blank value.", sourceId, levelIdentity));
         else if (binding.Mode == ModelLabelBindingMode.ModelProperty && !ModelSourceAssignmentResolver.ValidProperty(binding.Property)) diagnostics.Add(FieldError("property_required", field, "Property bindings require a property reference.", sourceId, levelIdentity));

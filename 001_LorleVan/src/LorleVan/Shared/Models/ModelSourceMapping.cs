@@ -4,33 +4,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 
 namespace LorleVan.Shared.Models {
-  /// <summary>
-  /// Numeric values are explicit because the enum serializes as its integer by default, so
-  /// reordering members would change stored data.
-  /// </summary>
-  public enum ModelLabelBindingMode {
-    Literal = 0,
-    Property = 1,
-    Segment = 2
-  }
-
-  /// <summary>
-  /// No explicit values, so these serialize by position; new members must go at the end to keep
-  /// stored numbers stable.
-  /// </summary>
-  public enum ModelAssignmentField {
-    SourceLabel,
-    Discipline,
-    Revision,
-    Definition
-  }
-
-  public enum ModelMappingDiagnosticSeverity {
-    Info,
-    Warning,
-    Error
-  }
-
   public sealed class ModelSourceElementMetadata {
     [JsonProperty("sourceLabel", NullValueHandling = NullValueHandling.Ignore)]
     public string SourceLabel { get; set; }

@@ -309,10 +309,10 @@ namespace LorleVan.Shared.RunPublish
             var value = JsonConvert.SerializeObject(new { plan.DocumentIdentity, plan.PropertyMappingSnapshot, TestIds = destination.AllTestIds.OrderBy(x => x), destination.ExistingSetId, destination.Name, destination.ProjectId, destination.OverwriteWebGroups, destination.PublishUnbound, destination.ContextMode, destination.ContextOwnerScope, destination.ContextPlan, ContextModels = (destination.ContextModels ?? new List<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.ToUpperInvariant()).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal), plan.ForceRerunAll, plan.ApplyGrouping, plan.GroupingPresetJson, plan.GenerateTitles, plan.Titles });
             // Exclusion and matrix fields are added only when set, so default configurations keep
             // the same fingerprint string as records written without those fields.
-            if (!destination.HasExclusions && destination.MatrixChoiceMode == PreparedMatrixChoiceMode.Auto) return value;
+            if (!destination.HasExclusions && destination.MatrixChoiceMode == PreparedMatrixChoiceMode.Default) return value;
             var o = JObject.Parse(value);
             if (destination.HasExclusions) o["ExcludedTests"] = JArray.FromObject(destination.ReviewedMissingTestIds.OrderBy(x => x));
-            if (destination.MatrixChoiceMode != PreparedMatrixChoiceMode.Auto)
+            if (destination.MatrixChoiceMode != PreparedMatrixChoiceMode.Default)
             {
                 o["MatrixChoiceMode"] = (int)destination.MatrixChoiceMode;
                 o["SelectedMatrixId"] = destination.SelectedMatrixId;

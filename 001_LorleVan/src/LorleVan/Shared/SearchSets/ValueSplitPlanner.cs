@@ -58,7 +58,7 @@ namespace LorleVan.Shared.SearchSets
                 // A non-model dimension needs a template, and a template with no explicit source
                 // also needs both a category and a property.
                 if (!dimension.IsModelSource && (dimension.ConditionTemplate == null ||
-                    (dimension.ConditionTemplate.Source == SearchConditionDef.SearchConditionSource.Unspecified &&
+                    (dimension.ConditionTemplate.Source == SearchConditionSource.ElementProperty &&
                     (string.IsNullOrWhiteSpace(dimension.ConditionTemplate.Category) ||
                      string.IsNullOrWhiteSpace(dimension.ConditionTemplate.Property)))))
                     return result;
@@ -209,7 +209,7 @@ namespace LorleVan.Shared.SearchSets
         {
             var result = new List<SearchSetDefinition>();
             if (conditionTemplate == null || values == null ||
-                (conditionTemplate.Source == SearchConditionDef.SearchConditionSource.Unspecified &&
+                (conditionTemplate.Source == SearchConditionSource.ElementProperty &&
                  (string.IsNullOrWhiteSpace(conditionTemplate.Category) ||
                   string.IsNullOrWhiteSpace(conditionTemplate.Property))))
                 return result;

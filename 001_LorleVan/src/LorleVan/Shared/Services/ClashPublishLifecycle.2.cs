@@ -4,47 +4,6 @@ using System.Threading.Tasks;
 
 namespace LorleVan.Shared.Services {
     /// <summary>
-    /// User-facing lifecycle of a Clash Manager publish operation. Connection
-    /// loss and detachment are monitoring states; they are not publish terminal
-    /// states because the server may continue and complete the operation.
-    /// </summary>
-    public enum ClashPublishLifecycleState {
-        /// <summary>
-        /// Queued, Processing and Retrying count as live server states; seeing any of them turns a
-        /// later timeout into ConnectionLost rather than Detached.
-        /// </summary>
-        Queued,
-        Processing,
-        Retrying,
-        Completed,
-        CompletedWithWarnings,
-        Failed,
-        ConnectionLost,
-        Detached
-    }
-
-    /// <summary>
-    /// Defaults poll every 2 seconds, give each status read 5 seconds, flag a queue delay after 1
-    /// minute and stop watching after 2 minutes.
-    /// </summary>
-    public sealed class ClashPublishLifecycleOptions {
-        public TimeSpan PollInterval { get; set; } = TimeSpan.FromSeconds(2);
-        public TimeSpan StatusRequestTimeout { get; set; } = TimeSpan.FromSeconds(5);
-        public TimeSpan QueueWarningAfter { get; set; } = TimeSpan.FromMinutes(1);
-        public TimeSpan DetachAfter { get; set; } = TimeSpan.FromMinutes(2);
-    }
-
-    public sealed class ClashPublishLifecycleUpdate {
-        public ClashPublishLifecycleState State { get; set; }
-        public int? TotalClashes { get; set; }
-        public int? ProcessedClashes { get; set; }
-        public int FailedCount { get; set; }
-        public string ErrorSample { get; set; } = string.Empty;
-        public bool QueueDelayWarning { get; set; }
-        public TimeSpan Elapsed { get; set; }
-    }
-
-    /// <summary>
     /// Bounded, cancellable observation of a server-owned publish operation.
     /// A transport failure is not proof that the server stopped.
     /// </summary>

@@ -40,7 +40,7 @@ public static class CoordinationSetupSearchPolicy
                 var discipline = source.LevelOverrides?.FirstOrDefault(x =>
                     string.Equals(x.LevelIdentity, group.LevelIdentity, StringComparison.OrdinalIgnoreCase))?.DisciplineBinding
                     ?? source.DisciplineBinding;
-                if (discipline == null || discipline.Mode == ModelLabelBindingMode.NotSelected)
+                if (discipline == null || discipline.Mode == ModelLabelBindingMode.Unspecified)
                 {
                     throw new InvalidOperationException("Review the source discipline assignment before creating search sets.");
                 }

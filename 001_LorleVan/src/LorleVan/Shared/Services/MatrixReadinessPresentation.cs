@@ -77,7 +77,7 @@ public sealed class MatrixReadinessPresentation
             // values.
             var key = item.Key?.StartsWith("set:",StringComparison.Ordinal)==true?item.Key.Substring(4):item.Key;
             p.Rows.Add(new MatrixReadinessRow{ Kind="Search set", Name=item.DisplayName??key, Models=Models(new[]{key}), Included=included.Contains(key!),
-                Status=item.Action==CoordinationReconcileAction.Add?"Missing search set":item.Action==CoordinationReconcileAction.Unchanged?"Matches setup":item.Action==CoordinationReconcileAction.Update?"Setup update needed":"Conflict",
+                Status=item.Action==CoordinationReconcileAction.Create?"Missing search set":item.Action==CoordinationReconcileAction.Unchanged?"Matches setup":item.Action==CoordinationReconcileAction.Update?"Setup update needed":"Conflict",
                 Results="—", NeedsRepair=item.Action!=CoordinationReconcileAction.Unchanged, Details=item.Reason });
         }
         // An issue starting with "<rule or search set name>: " is already represented by that row,

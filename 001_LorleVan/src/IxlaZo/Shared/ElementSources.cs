@@ -1,0 +1,10 @@
+namespace IxlaZo.Shared
+{
+    public class DetectElementSourcesRequest
+    {
+    }
+
+    public class ElementSourcesResponse
+    {
+    }
+}
