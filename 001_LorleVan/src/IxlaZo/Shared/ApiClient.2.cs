@@ -32,7 +32,7 @@ namespace IxlaZo.Shared
         /// revision it was loaded from.
         /// </summary>
         private async Task<T> ModelSourceMappingRequestAsync<T>(HttpMethod method, string endpoint,
-            object payload, string expectedETag, CancellationToken ct, bool allowMissing = false) where T : class
+            object payload, string expectedETag, CancellationToken ct, bool allowMissing = false, bool authenticated = true) where T : class
         {
             var json = payload == null ? null : JsonConvert.SerializeObject(payload);
             // If-Match is added only when an expected ETag is given, so a null ETag saves
@@ -41,7 +41,7 @@ namespace IxlaZo.Shared
             using var response = await SendPublishOperationAsync(method, endpoint,
                 json == null ? null : (Func<HttpContent>)(() => BuildJsonContent(json)),
                 request => { if (expectedETag != null) request.Headers.TryAddWithoutValidation("If-Match", expectedETag); },
-                TimeSpan.FromSeconds(20), ct)
+                TimeSpan.FromSeconds(20), ct, authenticated)
                 .ConfigureAwait(false);
             if (allowMissing && response.StatusCode == HttpStatusCode.NotFound) return null;
             var content = response.Content == null ? null : await response.Content.ReadAsStringAsync().ConfigureAwait(false);
