@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 namespace LorleVan.Tests;
 
 /// <summary>The offline entitlement rules and the gate, with keys of the test's own for a verifier it builds.</summary>
-[Collection("settings")]
+[Collection("global")]
 public class EntitlementTests
 {
     private const string Kid = "test-kid";

@@ -680,14 +680,14 @@ namespace IxlaZo.Shared
             if (capabilities?.CanUseExplicitAssignments != true)
                 throw new ModelSourceMappingApiException((int)HttpStatusCode.UpgradeRequired, "This server does not support explicit source assignments.");
             return await ModelSourceMappingRequestAsync<ModelSourceMappingSet>(
-                HttpMethod.Get, MappingPath(scope), null, null, ct, authenticated: true).ConfigureAwait(false);
+                HttpMethod.Get, MappingPath(scope), null, null, ct, allowMissing: true, authenticated: true).ConfigureAwait(false);
         }
 
         public Task<ModelSourceMappingSet> SaveAsync(
             ModelSourceMappingScope scope, SaveModelSourceMappingsRequest request, string expectedETag, CancellationToken ct)
             => ModelSourceMappingRequestAsync<ModelSourceMappingSet>(
                 HttpMethod.Put, MappingPath(scope), request, request.ExpectedRevision == 0 ? null : expectedETag, ct,
-                authenticated: false);
+                authenticated: true);
 
         public Task<ModelSourceMappingValidationResult> ValidateModelSourceMappingsAsync(
             ValidateModelSourceMappingsRequest request, CancellationToken ct)

@@ -1,0 +1,57 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using IxlaZo.Shared;
+
+namespace LorleVan.Tests;
+
+[CollectionDefinition("global", DisableParallelization = true)]
+public class GlobalCollection { }
+
+internal static class TestEnvironment
+{
+    /// <summary>Points the client at the web API stand-in on this machine, with a session store of its own.</summary>
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("LORLEVAN_ENV", "local");
+        Environment.SetEnvironmentVariable("LORLEVAN_SESSION_DIR", Directory.CreateTempSubdirectory("lorlevan-session").FullName);
+    }
+}
+
+/// <summary>Starts the web API stand-in (stubs/WebApi) on localhost:5200 for one test class, with fresh data.</summary>
+public sealed class StubServer : IDisposable
+{
+    public const string SetId = "6f1c2a52-6d0e-4a8e-9c1e-2f4c1d2b7a10";
+    private readonly Process _process;
+
+    public StubServer()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "LorleVan.sln"))) root = Path.GetDirectoryName(root)!;
+        var configuration = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
+        _process = Process.Start(new ProcessStartInfo("dotnet",
+            $"\"{Path.Combine(root, "stubs/WebApi/bin", configuration, "net10.0/WebApi.dll")}\" --MfaEmails mfa@harbour.test --SyncExportLimit 5")
+        { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        _process.OutputDataReceived += (_, _) => { };
+        _process.BeginOutputReadLine();
+        for (var waited = 0; ; waited += 100)
+        {
+            try { using var probe = new TcpClient("localhost", 5200); return; }
+            catch (SocketException) when (waited < 30000) { Thread.Sleep(100); }
+        }
+    }
+
+    public static async Task SignInAsync(string email = "ana@harbour.test")
+    {
+        Global.ClearSession();
+        Assert.True((await Global.LoginInteractivelyAsync(email, "secret")).Success);
+    }
+
+    public void Dispose()
+    {
+        Global.ClearSession();
+        _process.Kill(true);
+        _process.WaitForExit();
+    }
+}
