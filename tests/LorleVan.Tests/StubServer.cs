@@ -38,7 +38,7 @@ public sealed class StubServer : IDisposable
         for (var waited = 0; ; waited += 100)
         {
             try { using var probe = new TcpClient("localhost", 5200); return; }
-            catch (SocketException) when (waited < 30000) { Thread.Sleep(100); }
+            catch (SocketException) when (waited < 30000 && !_process.HasExited) { Thread.Sleep(100); }
         }
     }
 
