@@ -647,6 +647,8 @@ sealed class ClashSet
     {
         IEnumerable<ClashCardDto> cards = Cards;
         if (query.ClashGuids is { Count: > 0 } guids) cards = cards.Where(c => guids.Contains(c.ClashGuid, StringComparer.OrdinalIgnoreCase) || guids.Contains(c.ClashId, StringComparer.OrdinalIgnoreCase));
+        if (query.SourceIdentities is { Count: > 0 } sources)
+            cards = cards.Where(c => sources.Contains(c.ElementA?.SourceIdentity, StringComparer.OrdinalIgnoreCase) || sources.Contains(c.ElementB?.SourceIdentity, StringComparer.OrdinalIgnoreCase));
         if (query.AssignedToMe) cards = cards.Where(c => c.RecommendedContact?.Id == me.Id);
         if (query.ChangedSince is { } since) cards = cards.Where(c => c.LastChange != null && c.LastChange.At > since);
         if (query.ElementRefs is { Count: > 0 } refs)
@@ -934,7 +936,7 @@ sealed class Store
         set.Sources.Add(new ClashSetModelSource { SourceId = "src-mep", FileName = "Harbour-MEP.rvt", Label = "MEP", Discipline = "Mechanical" });
         set.Sources.Add(new ClashSetModelSource { SourceId = "src-str", FileName = "Harbour-STR.rvt", Label = "Structure", Discipline = "Structural" });
         var pairs = new[] { ("Ducts", "Structural Framing"), ("Pipes", "Walls"), ("Cable Trays", "Structural Columns"), ("Ducts", "Floors") };
-        for (var i = 1; i <= 12; i++)
+        for (var i = 1; i <= 30; i++)
         {
             var (a, b) = pairs[i % pairs.Length];
             var guid = new Guid(i, 0x1c2a, 0x4a8e, 0x9c, 0x1e, 0x2f, 0x4c, 0x1d, 0x2b, 0x7a, (byte)i);

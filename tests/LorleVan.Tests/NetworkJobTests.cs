@@ -196,7 +196,7 @@ public class CoordinationJobTests : IClassFixture<StubServer>
         Assert.True((await api.ExportClashesAsync(SetId, all)).TooLarge);
         var job = await api.StartExportJobAsync(SetId, all);
         Assert.Equal("completed", (await api.GetExportJobStatusAsync(SetId, job.JobId)).Status);
-        Assert.Equal(13, System.Text.Encoding.UTF8.GetString((await api.DownloadExportJobAsync(SetId, job.JobId)).Bytes).Trim().Split('\n').Length);
+        Assert.Equal(31, System.Text.Encoding.UTF8.GetString((await api.DownloadExportJobAsync(SetId, job.JobId)).Bytes).Trim().Split('\n').Length);
     }
 }
 
