@@ -46,6 +46,32 @@ public class InboxPresenterTests : IClassFixture<StubServer>
     }
 
     [Fact]
+    public async Task Selecting_all_in_the_filter_loads_and_selects_every_page()
+    {
+        var inbox = await OpenAsync("amy");
+        await inbox.SelectAllInFilterAsync();
+        Assert.Equal(30, inbox.List.SelectedCount);
+    }
+
+    [Fact]
+    public async Task An_unlinked_model_is_offered_its_sources_and_its_claim_scopes_the_inbox()
+    {
+        var inbox = await OpenAsync("joe");
+        var document = new ModelDocumentIdentity { Title = "Harbour-MEP.rvt", CentralPath = @"\\server\Harbour-MEP.rvt" };
+        await inbox.SetHostDocumentAsync(document);
+        Assert.Equal("src-mep", Assert.Single(inbox.ClaimSuggestions).SourceId);
+
+        await inbox.ClaimCurrentModelAsync("src-mep");
+        Assert.False(inbox.NeedsModelClaim);
+        Assert.Equal("Mechanical", inbox.Filter.CurrentDiscipline);
+
+        var colleague = await OpenAsync("kim");
+        await colleague.SetHostDocumentAsync(document);
+        Assert.Equal("src-mep", colleague.Filter.CurrentSourceIdentity);
+        Assert.Equal(25, colleague.List.Cards.Count);
+    }
+
+    [Fact]
     public async Task A_status_chip_filters_the_inbox()
     {
         var inbox = await OpenAsync("bea");
