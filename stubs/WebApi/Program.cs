@@ -414,8 +414,8 @@ app.MapPost("/clash-errors/analyze", async (HttpRequest req) =>
     if ((bool?)body["includeClashTestName"] == true && !string.IsNullOrWhiteSpace((string)body["clashTestName"])) title = body["clashTestName"] + " - " + title;
     return Json(new { title });
 });
-app.MapGet("/clash-sets/{setId}/clashes/{clashId}/viewpoint", (string setId, string clashId) =>
-    store.TryCard(setId, clashId, out var set, out var card) && set.Viewpoints.TryGetValue(card.ClashGuid, out var png) ? Results.Bytes(png, "image/png") : Results.NotFound());
+// Viewpoint images come with publishing, which the stand-in does not do, so no clash has one.
+app.MapGet("/clash-sets/{setId}/clashes/{clashId}/viewpoint", (string setId, string clashId) => Results.NotFound());
 app.MapPost("/clash-sets/{setId}/clashes/{clashId}/attachments", async (HttpContext ctx, string setId, string clashId) =>
 {
     if (!store.TryCard(setId, clashId, out _, out var card)) return Problem(404, "No such clash.");
@@ -627,7 +627,6 @@ sealed class ClashSet
     public Dictionary<string, ModelSourceClaimMatch> Claims { get; } = new();
     public List<CoordinationSessionDto> Sessions { get; } = new();
     public WorkflowOptionsDto Options { get; init; }
-    public Dictionary<string, byte[]> Viewpoints { get; } = new();
     public SessionPresentingClash Presenting { get; set; }
     public long PresentingRevision { get; set; }
     public int MatrixRevision { get; set; } = 1;
@@ -751,7 +750,7 @@ sealed class Store
 {
     public const int FollowLimit = 50;
     /// <summary>The client tools the program registers; a message naming one gets a call of it.</summary>
-    public static readonly string[] ClientTools = { "refresh_clash_cards", "export_clashes", "export_session_report", "select_clash_elements", "show_clash" };
+    public static readonly string[] ClientTools = { "refresh_clash_cards", "export_clashes", "export_session_report" };
     public static readonly Dictionary<string, string> Matrices = new() { ["m-1"] = "Standard MEP matrix", ["m-2"] = "Structure first" };
 
     private readonly IConfiguration _config;

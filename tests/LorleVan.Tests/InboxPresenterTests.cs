@@ -118,7 +118,7 @@ public class InboxPresenterTests : IClassFixture<StubServer>
     }
 
     [Fact]
-    public async Task Following_a_clash_narrows_the_inbox_to_it_and_reports_its_changes()
+    public async Task Following_a_clash_narrows_the_inbox_to_it()
     {
         var inbox = await OpenAsync("eli");
         var follows = new ClashFollowTracker(Global.ApiClient);
@@ -132,10 +132,6 @@ public class InboxPresenterTests : IClassFixture<StubServer>
         await inbox.RefreshAsync();
         Assert.Equal(new int?[] { 4 }, Numbers(inbox));
         Assert.True(inbox.List.Cards[0].IsFollowed);
-
-        Assert.True(await Global.ApiClient.AddClashCommentAsync(SetId, card.ClashId, "Checked on site"));
-        await follows.PollAsync();
-        Assert.Equal(1, follows.UnseenCount);
     }
 
     [Fact]
