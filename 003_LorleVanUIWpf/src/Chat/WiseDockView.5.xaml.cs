@@ -19,7 +19,6 @@ using LorleVan.Shared.Windows;
 using LorleVan.UI.Wpf.Inbox;
 using IxlaZo.Shared;
 using IxlaZo.Shared.Assistant;
-using IxlaZo.Shared.UI.Chat;
 using NLog;
 
 namespace LorleVan.UI.Wpf.Chat;
@@ -73,13 +72,19 @@ public partial class WiseDockView : UserControl
     public void InitializeComponent()
     {
         dockHeader = new WiseDockHeader();
+        dockHeader.SignInRequested += DockHeader_SignInRequested;
+        dockHeader.SignOutRequested += DockHeader_SignOutRequested;
+        dockHeader.ProfileRequested += DockHeader_ProfileRequested;
 
         modeSwitch = new DockModeSwitch();
-        newChatButton = new Button();
+        newChatButton = new Button { Content = "New chat" };
         newChatButton.Click += newChatButton_Click;
         ConversationHistoryCount = new TextBlock();
+        ConversationHistoryCount.SetBinding(TextBlock.TextProperty, new Binding("HistoricalChats.Count") { StringFormat = "History ({0})" });
         historyToggleButton = new Button { Content = ConversationHistoryCount };
-        refreshButton = new Button();
+        historyToggleButton.SetBinding(Button.CommandProperty, "ToggleHistoryPanelCommand");
+        refreshButton = new Button { Content = "Refresh", ToolTip = "Refresh the conversation list" };
+        refreshButton.SetBinding(Button.CommandProperty, "RefreshCommand");
         wiseActions = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -97,7 +102,7 @@ public partial class WiseDockView : UserControl
 
         liveSessionText = new TextBlock();
         presentingStatusText = new TextBlock();
-        followPresenterText = new TextBlock();
+        followPresenterText = new TextBlock { Text = "Follow presenter" };
         followPresenterToggle = new ToggleButton { Content = followPresenterText };
         followPresenterToggle.Click += followPresenterToggle_Click;
         var liveSessionContent = new StackPanel { Orientation = Orientation.Horizontal };
@@ -107,7 +112,9 @@ public partial class WiseDockView : UserControl
         liveSessionBar = new Border { Child = liveSessionContent };
 
         conversationTitleText = new TextBlock();
-        conversationSessionTitleButton = new Button { Content = conversationTitleText };
+        conversationTitleText.SetBinding(TextBlock.TextProperty, new Binding("ConversationTitle") { Converter = new Converters.RemoveQuotesConverter() });
+        conversationSessionTitleButton = new Button { Content = conversationTitleText, ToolTip = "Rename this conversation" };
+        conversationSessionTitleButton.SetBinding(Button.CommandProperty, "RenameCurrentConversationCommand");
         contextStatsText = new TextBlock();
         var actionBarContent = new DockPanel();
         DockPanel.SetDock(conversationSessionTitleButton, Dock.Left);
@@ -115,19 +122,26 @@ public partial class WiseDockView : UserControl
         actionBarContent.Children.Add(contextStatsText);
         ConversationActionBar = new Border { Child = actionBarContent };
 
-        historicalConversationListPanelBarItem = new Border();
-        historicalConversationListBox = new ListBox();
+        // The history list lies over the chat while its panel is expanded.
+        historicalConversationListBox = new ListBox { ItemTemplate = (DataTemplate)Themes.ChatResources.Shared["CwConversationRow"] };
+        historicalConversationListBox.SetBinding(ItemsControl.ItemsSourceProperty, "HistoricalChats");
+        historicalConversationListBox.SetBinding(Selector.SelectedItemProperty, new Binding("SelectedConversation") { NotifyOnSourceUpdated = true });
         historicalConversationListBox.SourceUpdated += historicalConversationListBox_SourceUpdated;
-        noConversationInfo = new Border();
+        noConversationInfo = new Border { Child = new TextBlock { Text = "No conversations yet.", Margin = new Thickness(8) } };
+        noConversationInfo.SetBinding(VisibilityProperty, new Binding("HistoricalChats.Count") { Converter = new Converters.CountToVisibilityConverter() });
         var historyContent = new Grid();
         historyContent.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         historyContent.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        historyContent.Children.Add(historicalConversationListPanelBarItem);
+        historyContent.Children.Add(new TextBlock { Text = "Conversations", FontWeight = FontWeights.SemiBold, Margin = new Thickness(8, 4, 8, 4) });
         Grid.SetRow(historicalConversationListBox, 1);
         historyContent.Children.Add(historicalConversationListBox);
         Grid.SetRow(noConversationInfo, 1);
         historyContent.Children.Add(noConversationInfo);
-        historyHost = new Border { Child = historyContent };
+        historicalConversationListPanelBarItem = new Border { Child = historyContent };
+        historicalConversationListPanelBarItem.SetResourceReference(Border.BackgroundProperty, "CwPaperBrush");
+        historicalConversationListPanelBarItem.SetBinding(VisibilityProperty,
+            new Binding("IsHistoricalChatListExpanded") { Converter = new BooleanToVisibilityConverter() });
+        historyHost = new Border { Child = historicalConversationListPanelBarItem };
 
         assistantChat = new AssistantChatView();
 
@@ -153,8 +167,8 @@ public partial class WiseDockView : UserControl
         wiseUnavailablePanel = new Border { Child = wiseUnavailableText };
 
         var body = new Grid();
-        body.Children.Add(historyHost);
         body.Children.Add(assistantChat);
+        body.Children.Add(historyHost);
         body.Children.Add(clashesPanel);
         body.Children.Add(wiseUnavailablePanel);
 

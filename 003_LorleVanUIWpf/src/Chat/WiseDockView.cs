@@ -33,7 +33,7 @@ public partial class WiseDockView : UserControl
         view.CoordinatorViewEnabled = _host.Options?.CoordinatorView ?? false;
         view.CardShowRequested += card => ShowCardAsync(view, card, isInbox, ClashFocusOptions.Default);
         view.CardCoordinatorViewRequested += card => ShowCardAsync(view, card, isInbox,
-            new ClashFocusOptions { Camera = ClashCameraMode.Coordinator });
+            new ClashFocusOptions { Camera = ClashCameraMode.CoordinatorView });
         view.CardFollowRequested += card => ToggleFollowAsync(card);
         view.VerifyClashEnabled = _host.Options?.ClashVerifier != null;
         view.CardVerifyRequested += card => VerifyCardAsync(view, card);
@@ -427,7 +427,7 @@ public partial class WiseDockView : UserControl
             dataSource, options.CanPresent);
         // A standalone install has no document of its own - the model scope is offered but off.
         if (!options.InboxFollowsDocument)
-            _inbox.Filter.ModelScope = InboxModelScope.CurrentClashSet;
+            _inbox.Filter.ModelScope = InboxModelScope.AllModels;
         // The model card only appears when the inbox is following a document: without one there's
         // nothing to scope it to.
         clashInbox.ShowsHostModel = options.InboxFollowsDocument;

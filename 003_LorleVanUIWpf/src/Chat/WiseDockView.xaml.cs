@@ -20,7 +20,6 @@ using LorleVan.Core.Chat;
 using Newtonsoft.Json.Linq;
 using IxlaZo.Shared;
 using IxlaZo.Shared.Assistant;
-using IxlaZo.Shared.Chat;
 
 namespace LorleVan.UI.Wpf.Chat;
 
@@ -52,7 +51,7 @@ public partial class WiseDockView : UserControl
 	private bool _pickerInFlight;
 	private IReadOnlyList<ClashCardDto>? _lastShown;
 	private readonly Dictionary<string, string> _clashSetNames = new Dictionary<string, string>();
-	private readonly Dictionary<string, (int Count, DateTimeOffset FetchedUtc)> _clashSetStats = new Dictionary<string, (int, DateTimeOffset)>();
+	private readonly Dictionary<string, (int ClashCount, DateTimeOffset LastUpdated)> _clashSetStats = new Dictionary<string, (int, DateTimeOffset)>();
 	private readonly DockShellState _shellState = new DockShellState();
 	private DockMode _mode = DockMode.Wise;
 	private readonly ObservableCollection<ClashSetChoice> _clashSetChoices = new ObservableCollection<ClashSetChoice>();
@@ -415,7 +414,7 @@ public partial class WiseDockView : UserControl
 		_presenting = new PresenterFollowTracker(source, hostCanPresent);
 		_presentingCards = cards;
 		_presenting.PropertyChanged += (_, __) => SyncLiveSessionBar();
-		_presenting.ShowRequested += clash => ShowPresentedClashAsync(clash);
+		_presenting.ShowRequested += clash => PresentActiveClashAsync(clash);
 		SyncLiveSessionBar();
 	}
 	// Clash set changed: refetch the session for this set.
@@ -502,21 +501,6 @@ public partial class WiseDockView : UserControl
 		catch (Exception exception)
 		{
 			Logger.Warn(exception, "Showing the presenter's clash failed");
-		}
-	}
-	private async Task<ClashCardDto?> FetchPresentedCardAsync(string clashGuid)
-	{
-		// Lookup is scoped to the current clash set; with no scope there is nothing to query.
-		if (string.IsNullOrEmpty(_scopedClashSetId))
-			return null;
-		// pageSize=1 and the clashGuid filter ask for just the one matching clash.
-		using (var response = await Global.ApiClient.GetAsync("clash-sets/" + _scopedClashSetId + "/clashes?clashGuid=" + Uri.EscapeDataString(clashGuid) + "&pageSize=1&page=1", CancellationToken.None).ConfigureAwait(false))
-		{
-			if (response.StatusCode != System.Net.HttpStatusCode.OK)
-				return null;
-			var body = JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-			var item = ((JArray?)body["items"])?.FirstOrDefault() as JObject;
-			return item == null ? null : ClashCardDto.FromApi(item, _scopedClashSetId);
 		}
 	}
 	private void PresentShownClash(string clashGuid)

@@ -1,4 +1,3 @@
-using LorleVan.Model.Localization;
 using System;
 using System.Windows;
 using System.Windows.Data;

@@ -1,4 +1,3 @@
-using LorleVan.Model.Localization;
 using System.ComponentModel;
 
 namespace LorleVan.Shared.Localization
