@@ -750,7 +750,12 @@ sealed class Store
 {
     public const int FollowLimit = 50;
     /// <summary>The client tools the program registers; a message naming one gets a call of it.</summary>
-    public static readonly string[] ClientTools = { "refresh_clash_cards", "export_clashes", "export_session_report" };
+    public static readonly string[] ClientTools =
+    {
+        "refresh_clash_cards", "export_clashes", "export_session_report",
+        "get_selection", "search_elements", "select_elements", "get_element_properties", "get_model_context",
+        "get_active_clash", "show_clash", "verify_clash", "capture_view",
+    };
     public static readonly Dictionary<string, string> Matrices = new() { ["m-1"] = "Standard MEP matrix", ["m-2"] = "Structure first" };
 
     private readonly IConfiguration _config;

@@ -452,9 +452,13 @@ internal static class RevitSmoke
 
     private static void Add(string name, bool passed, long ms, JObject details)
     {
-        Checks.Add(new JObject { ["name"] = name, ["passed"] = passed, ["ms"] = ms, ["details"] = details });
+        Checks.Add(Check(name, passed, ms, details));
         Logger.Info("Smoke {Check}: {Result}", name, passed ? "PASS" : "FAIL");
     }
+
+    /// <summary>One check in the form result.json lists them.</summary>
+    internal static JObject Check(string name, bool passed, long ms, JObject details)
+        => new() { ["name"] = name, ["passed"] = passed, ["ms"] = ms, ["details"] = details };
 
     private static void WriteResult()
     {

@@ -10,7 +10,7 @@ namespace LorleVan.UI.Wpf.Chat;
 /// Default location: %APPDATA%\IxlaZo\chat-preferences.json
 /// Settings are stored per surface so embedded clients can keep client-specific defaults.
 /// </summary>
-public sealed class JsonChatPreferences : IChatPreferences, IClashDisplayPreference
+public sealed class JsonChatPreferences : IChatPreferences, IClashDisplayPreference, IViewIsolationPreference
 {
     private readonly string _path;
     private readonly string _surface;
@@ -35,6 +35,7 @@ public sealed class JsonChatPreferences : IChatPreferences, IClashDisplayPrefere
         // predates these nullable fields.
         Isolate = current?.IsolateShownClash ?? true;
         Outline = current?.OutlineShownClash ?? true;
+        HideOther = current?.HideOtherDisciplines ?? false;
     }
 
     /// <summary>Storage file path.</summary>
@@ -47,6 +48,7 @@ public sealed class JsonChatPreferences : IChatPreferences, IClashDisplayPrefere
     public bool AutoSendDictationOnSilence { get; set; }
     public bool Isolate { get; set; }
     public bool Outline { get; set; }
+    public bool HideOther { get; set; }
 
     public void Save()
     {
@@ -64,7 +66,8 @@ public sealed class JsonChatPreferences : IChatPreferences, IClashDisplayPrefere
                     DictationLanguage = string.IsNullOrWhiteSpace(DictationLanguage) ? "auto" : DictationLanguage,
                     AutoSendDictationOnSilence = AutoSendDictationOnSilence,
                     IsolateShownClash = Isolate,
-                    OutlineShownClash = Outline
+                    OutlineShownClash = Outline,
+                    HideOtherDisciplines = HideOther
                 };
                 string? dir = System.IO.Path.GetDirectoryName(_path);
                 if (!string.IsNullOrEmpty(dir))
@@ -133,5 +136,8 @@ public sealed class JsonChatPreferences : IChatPreferences, IClashDisplayPrefere
 
         [JsonProperty("outlineShownClash", NullValueHandling = NullValueHandling.Ignore)]
         public bool? OutlineShownClash { get; set; }
+
+        [JsonProperty("hideOtherDisciplines", NullValueHandling = NullValueHandling.Ignore)]
+        public bool? HideOtherDisciplines { get; set; }
     }
 }

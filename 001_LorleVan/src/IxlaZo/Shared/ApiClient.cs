@@ -392,7 +392,7 @@ namespace IxlaZo.Shared
 
         /// <summary>POST ai/clash-cards/query with a structured filter.</summary>
         public Task<IxlaZo.Shared.Assistant.ClashPreviewPayload> QueryClashCardsAsync(
-            LorleVan.Shared.Models.ClashCardQueryRequest query, System.Threading.CancellationToken ct)
+            LorleVan.Shared.Models.ClashCardQueryRequest query, System.Threading.CancellationToken ct = default)
         {
             if (query == null) throw new System.ArgumentNullException(nameof(query));
             if (string.IsNullOrWhiteSpace(query.ClashSetId))
