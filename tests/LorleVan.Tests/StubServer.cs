@@ -27,18 +27,24 @@ public sealed class StubServer : IDisposable
 
     public StubServer()
     {
+        _process = Start("WebApi", "--MfaEmails mfa@harbour.test --SyncExportLimit 5", 5200);
+    }
+
+    /// <summary>Starts the built stand-in stubs/<paramref name="project"/> and waits until it listens on <paramref name="port"/>.</summary>
+    internal static Process Start(string project, string arguments, int port)
+    {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "LorleVan.sln"))) root = Path.GetDirectoryName(root)!;
         var configuration = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
-        _process = Process.Start(new ProcessStartInfo("dotnet",
-            $"\"{Path.Combine(root, "stubs/WebApi/bin", configuration, "net10.0/WebApi.dll")}\" --MfaEmails mfa@harbour.test --SyncExportLimit 5")
+        var process = Process.Start(new ProcessStartInfo("dotnet",
+            $"\"{Path.Combine(root, "stubs", project, "bin", configuration, "net10.0", project + ".dll")}\" {arguments}")
         { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
+        process.OutputDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
         for (var waited = 0; ; waited += 100)
         {
-            try { using var probe = new TcpClient("localhost", 5200); return; }
-            catch (SocketException) when (waited < 30000 && !_process.HasExited) { Thread.Sleep(100); }
+            try { using var probe = new TcpClient("localhost", port); return process; }
+            catch (SocketException) when (waited < 30000 && !process.HasExited) { Thread.Sleep(100); }
         }
     }
 

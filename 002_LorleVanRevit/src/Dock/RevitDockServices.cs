@@ -39,7 +39,8 @@ internal sealed class RevitDockServices : IDockHostServices
 
     public IViewIsolationPreference IsolationPreference => _preferences!;
 
-    public ILocalSpeechService? SpeechService => null;
+    /// <summary>Dictation through the local speech engine on the sidecar port.</summary>
+    public ILocalSpeechService SpeechService { get; } = new LocalSpeechService();
 
     public IConversationHistory CreateConversationHistory(Dispatcher uiDispatcher)
         => ConversationHistoryFactory.Create(uiDispatcher, "Revit", _theme);
