@@ -8,7 +8,8 @@ using NLog;
 namespace LorleVan.Revit.Hosting;
 
 /// <summary>
-/// Checks the update feed (<see cref="ApiEndpoints.UpdateFeedUrl"/>) once, a little after Revit has
+/// Checks the Revit update feed (<see cref="UpdateFeed.RevitFeedUrl"/>, or a tester's override that
+/// <see cref="ApiEndpoints.UpdateFeedUrl"/> admits outside Production) once, a little after Revit has
 /// started, and offers a newer version; a required update is said so.
 /// </summary>
 internal static class RevitUpdateCheck
@@ -34,7 +35,8 @@ internal static class RevitUpdateCheck
     {
         try
         {
-            var xml = await Http.GetStringAsync(ApiEndpoints.UpdateFeedUrl).ConfigureAwait(false);
+            var feed = ApiEndpoints.UpdateFeedUrl;
+            var xml = await Http.GetStringAsync(feed == UpdateFeedPolicy.ProductionFeedUrl ? UpdateFeed.RevitFeedUrl : feed).ConfigureAwait(false);
             _prompts?.TryPresent(UpdateFeed.Evaluate(UpdateFeed.Parse(xml), installed));
         }
         catch (Exception ex)
