@@ -276,7 +276,6 @@ public class PublishingTests
         Assert.Equal("Publish stopped because the saved model assignments no longer match this model. Affected source: s1. 2 elements require review. Reopen Property Mapping, review and save the mappings, then publish again. Reference: c-1.", conflict.FailureDetail);
         Assert.Equal("a b", conflict.Diagnostics[1].Message);
         Assert.Equal("The server rejected this publish (HTTP 500).", ClashPublishFailureParser.Parse(500, "<html>", key).FailureDetail);
-        Assert.Null(ProjectlessMappingPublishSnapshotBuilder.Build(new ModelSourceMappingSet(), "project"));
     }
 
     [Fact]

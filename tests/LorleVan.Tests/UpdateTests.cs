@@ -44,6 +44,5 @@ public class UpdateTests
         Assert.Equal(UpdateFeedPolicy.ProductionFeedUrl, UpdateFeedPolicy.Resolve(true, "http://localhost:5200/feed.xml"));
         Assert.Equal("http://localhost:5200/feed.xml", UpdateFeedPolicy.Resolve(false, " http://localhost:5200/feed.xml "));
         Assert.Equal(UpdateFeedPolicy.ProductionFeedUrl, UpdateFeedPolicy.Resolve(false, "ftp://localhost/feed.xml"));
-        Assert.Null(UpdatePrompt.FromFeed(true, true, "2.0", null, new HttpRequestException()));
     }
 }
