@@ -359,7 +359,9 @@ public class UnreachableServerTests
     public async Task An_unreachable_server_is_told_apart_from_a_refusal()
     {
         var client = new ApiClient();
-        Assert.Equal(EntitlementOutcome.Unreachable, (await client.CheckFeatureSubscriptionResilient(FeatureName.AIClashAssistant)).Outcome);
+        // Nothing stored to fall back on: the gate refuses as never validated, not as denied.
+        new EntitlementStore().SaveToken(null);
+        Assert.Equal(EntitlementBlockReason.NeverValidated, (await EntitlementGateFactory.Create(client).EvaluateAsync(nameof(FeatureName.AIClashAssistant))).Reason);
         Assert.Equal("unreachable", (await client.LoginAsync("ana@harbour.test", "secret", "")).Error);
         var service = new ModelSourceMappingService(client, new ModelSourceMappingCache(Directory.CreateTempSubdirectory().FullName));
         Assert.Equal(ModelSourceMappingOperationState.Offline, (await service.RefreshAsync(new ModelSourceMappingScope("org-1", "p-1", "fed-1"), default)).State);

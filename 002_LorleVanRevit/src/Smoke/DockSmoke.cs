@@ -1,14 +1,16 @@
 using System.Diagnostics;
 using Autodesk.Revit.UI;
+using IxlaZo.Shared.Assistant;
+using LorleVan.Revit.Session;
 using LorleVan.UI.Wpf.Chat;
 using Newtonsoft.Json.Linq;
 
 namespace LorleVan.Revit.Smoke;
 
 /// <summary>
-/// Smoke leg: builds the shared dock as the pane does, hosts it in the pane, and renders its
-/// Clashes and Wise tabs, one step an Idling pass; with dictation asked for, checks that the
-/// dock is offered a speech service.
+/// Smoke leg: once the account is Ready, builds the shared dock as the pane does, hosts it in the
+/// pane, and renders its Clashes and Wise tabs, one step an Idling pass; with dictation asked for,
+/// starts a dictation session through the hosted dock's speech service and stops it again.
 /// </summary>
 internal sealed class DockSmoke
 {
@@ -18,6 +20,7 @@ internal sealed class DockSmoke
     private readonly List<JToken> _checks = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private WiseDockView? _dock;
+    private Task<LocalTranscriptionFailure?>? _dictationRun;
     private int _step;
 
     public DockSmoke(LorleVanRevitApp app, string outDir, bool dictation)
@@ -34,6 +37,12 @@ internal sealed class DockSmoke
         switch (_step++)
         {
             case 0:
+                // The dock is shown only to an account that passed the RevitModeller check.
+                if (_app.Account!.State != AccountState.Ready)
+                {
+                    Add("dock_created", false, new JObject { ["state"] = _app.Account.State.ToString() });
+                    return true;
+                }
                 _dock = _app.CreateWiseDock();
                 _app.View?.ShowDockForSmoke(_dock);
                 Add("dock_created", _app.View?.WiseDock == _dock, new JObject { ["mode"] = _dock.Mode.ToString() });
@@ -48,9 +57,32 @@ internal sealed class DockSmoke
                     new JObject { ["wiseAvailable"] = _dock.IsWiseAvailable });
                 return !_dictation;
             default:
-                var speech = new Dock.RevitDockServices(() => null, () => LorleVanRevitApp.CurrentTheme, () => { }, _app.Preferences).SpeechService;
-                Add("dock_dictation", speech is not null, new JObject());
+                // Started on the first pass; later passes poll it.
+                _dictationRun ??= StartAndStopDictationAsync(_dock!.Host.Services.SpeechService);
+                if (!_dictationRun.IsCompleted) return false;
+                var ran = _dictationRun.Status == TaskStatus.RanToCompletion;
+                Add("dock_dictation", ran && _dictationRun.Result is null, new JObject
+                {
+                    ["failure"] = ran ? _dictationRun.Result?.ToString() : null,
+                    ["error"] = _dictationRun.Exception?.GetBaseException().Message,
+                });
                 return true;
+        }
+    }
+
+    /// <summary>Starts a session (the local speech server must answer) and stops it; the failure that ended it, if any.</summary>
+    private static async Task<LocalTranscriptionFailure?> StartAndStopDictationAsync(ILocalSpeechService speech)
+    {
+        try
+        {
+            using var session = await speech.StartSessionAsync(null, null, CancellationToken.None);
+            var run = session.RunAsync(CancellationToken.None);
+            session.Stop();
+            return (await run).Failure;
+        }
+        catch (LocalTranscriptionException ex)
+        {
+            return ex.Failure;
         }
     }
 

@@ -76,6 +76,7 @@ public partial class WiseDockView : UserControl
 	private const int ChatImageMaxPerMessage = 4;
 	private const int ChatImageCacheCap = 100;
 	public LorleVan.Core.Inbox.PresenterFollowTracker? Presenting { get { return _presenting; } }
+	public WiseDockHost Host => _host;
 
 	public WiseDockView(WiseDockHost host)
 	{
