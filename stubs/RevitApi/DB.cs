@@ -213,6 +213,15 @@ public sealed class RevitLinkInstance : Element
     public Transform GetTotalTransform() => Placement;
 }
 
+/// <summary>Where the model sits in the shared coordinates; identity unless a document sets one.</summary>
+public sealed class ProjectLocation
+{
+    internal Transform TotalTransform { get; set; } = Transform.Identity;
+
+    /// <summary>The transform from shared coordinates to the model's internal coordinates.</summary>
+    public Transform GetTotalTransform() => TotalTransform;
+}
+
 /// <summary>A picked element, or an element inside a link (then the element id is the link instance's).</summary>
 public sealed class Reference
 {
@@ -270,6 +279,7 @@ public sealed class Document
     public bool IsModelInCloud => CloudPath is not null;
     public bool IsModifiable => InTransaction;
     public View? ActiveView { get; internal set; }
+    public ProjectLocation ActiveProjectLocation { get; internal set; } = new();
 
     internal IReadOnlyList<Element> Elements => _elements;
 

@@ -240,10 +240,6 @@ app.MapGet("/projects", () => Json(store.Projects));
 app.MapGet("/clash-sets", () => Json(store.Sets.Values.Select(s => s.Summary)));
 app.MapGet("/clash-sets/{setId}", (string setId) =>
     store.Sets.TryGetValue(setId, out var set) ? Json(With(set.Summary, "lastAnalysisFailedCount", 0)) : Problem(404, "No such clash set."));
-app.MapGet("/clash-sets/{setId}/clashes", (HttpContext ctx, string setId, string? clashGuid, int? page, int? pageSize) =>
-    store.Sets.TryGetValue(setId, out var set)
-        ? Json(set.Query(new ClashCardQueryRequest { ClashSetId = setId, ClashGuids = clashGuid == null ? null : new List<string> { clashGuid }, Page = page, PageSize = pageSize }, Me(ctx)))
-        : Problem(404, "No such clash set."));
 app.MapGet("/clash-sets/{setId}/sources", (string setId) =>
     store.Sets.TryGetValue(setId, out var set) ? Json(new ClashSetModelSourcesResponse { ClashSetId = setId, Sources = set.Sources }) : Problem(404, "No such clash set."));
 app.MapGet("/clash-sets/{setId}/model-claims", (HttpContext ctx, string setId, string? title, string? centralPath, string? cloudModelGuid) =>
@@ -753,7 +749,7 @@ sealed class Store
     public static readonly string[] ClientTools =
     {
         "refresh_clash_cards", "export_clashes", "export_session_report",
-        "get_selection", "search_elements", "select_elements", "get_element_properties", "get_model_context",
+        "get_selection", "find_elements", "select_elements", "get_element_properties", "get_model_context",
         "get_active_clash", "show_clash", "verify_clash", "capture_view",
     };
     public static readonly Dictionary<string, string> Matrices = new() { ["m-1"] = "Standard MEP matrix", ["m-2"] = "Structure first" };

@@ -34,6 +34,8 @@ internal sealed class RevitDockComposer
         {
             // The inbox follows the open model and its selection.
             InboxFollowsDocument = true,
+            // Revit shows clashes in the model, so a Revit user can present them to a live session.
+            CanPresent = true,
             WiseAvailability = _wiseGate.Availability,
             ClashVerifier = new RevitClashVerifier(_executor, _navigator),
             ClashDisplay = _services.ChatPreferences as IClashDisplayPreference,

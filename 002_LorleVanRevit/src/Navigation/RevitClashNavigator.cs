@@ -101,11 +101,13 @@ internal sealed class RevitClashNavigator : IClashNavigator
         if (found.Count == 0)
             return ClashFocusReport.Result(elements, cards.Count, 0, null);
 
-        // One clash has a point to focus on and, maybe, the coordinator's camera.
-        var point = cards.Count == 1 && cards[0].Location is { } location ? FocusPlanner.MetresToFeet(location.ToArray()) : null;
+        // One clash has a point to focus on and, maybe, the coordinator's camera, both in shared
+        // coordinates and carried into the model's internal ones.
+        var toInternal = RevitClashResolution.SharedToInternal(document);
+        var point = cards.Count == 1 && cards[0].Location is { } location ? toInternal.OfPoint(FocusPlanner.MetresToFeet(location.ToArray())) : null;
         var plan = FocusPlanner.Plan(found.Select(RevitClashResolution.BoxOf).Where(b => b is not null).ToList()!, point);
         var camera = options.Camera == ClashCameraMode.CoordinatorView && cards.Count == 1
-            ? CoordinatorCamera.Plan(cards[0].Camera, AffineMap.Identity, point)
+            ? CoordinatorCamera.Plan(cards[0].Camera, toInternal, point)
             : null;
 
         var view = OwnView(document);
@@ -165,10 +167,11 @@ internal sealed class RevitClashNavigator : IClashNavigator
         return view;
     }
 
-    /// <summary>Selects the elements, those in links through references to them; returns how many.</summary>
+    /// <summary>Selects the elements once each, those in links through references to them; returns how many.</summary>
     private static int Select(UIDocument uiDocument, IReadOnlyList<ModelElementRef> elements)
     {
         var references = elements
+            .DistinctBy(e => (e.Element.Id, e.Link?.Id))
             .Select(e => e.Link is null ? new Reference(e.Element) : new Reference(e.Element).CreateLinkReference(e.Link))
             .ToList();
         uiDocument.Selection.SetReferences(references);

@@ -32,9 +32,11 @@ internal sealed class RevitClashResolution
     {
         var lookup = new Lookup(document);
         var resolver = new ElementResolver(lookup, ModelSourceMap.ForDocuments(lookup.Documents));
+        // The clash point is in shared coordinates; the search runs in the model's internal ones.
         var spatial = card.Location is null
             ? null
-            : SpatialHint.Around(card.Location.ToArray(), SearchHalfExtentMetres, LengthUnit.Metres);
+            : SpatialHint.Around(SharedToInternal(document).OfPoint(FocusPlanner.MetresToFeet(card.Location.ToArray())),
+                SearchHalfExtentMetres * FocusPlanner.FeetPerMetre, LengthUnit.Feet);
         var sides = new List<(string, ResolvedElement, ModelElementRef?)>();
         foreach (var (side, summary) in new[] { ("A", card.ElementA), ("B", card.ElementB) })
         {
@@ -43,6 +45,18 @@ internal sealed class RevitClashResolution
             sides.Add((side, resolved, resolved.Found ? lookup.Element(resolved.DocumentKey, resolved.ElementId!.Value) : null));
         }
         return sides;
+    }
+
+    /// <summary>
+    /// Shared coordinates, which the coordination model's points and cameras are in, to the open
+    /// model's internal coordinates, in feet: the active project location's total transform, which
+    /// Revit's API documents as going from shared to internal.
+    /// </summary>
+    public static AffineMap SharedToInternal(Document document)
+    {
+        var transform = document.ActiveProjectLocation.GetTotalTransform();
+        static double[] Of(XYZ v) => new[] { v.X, v.Y, v.Z };
+        return new AffineMap(Of(transform.Origin), Of(transform.BasisX), Of(transform.BasisY), Of(transform.BasisZ));
     }
 
     /// <summary>The open model and each of its link instances, as the resolver keys them.</summary>

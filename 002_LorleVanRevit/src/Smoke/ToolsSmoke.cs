@@ -16,7 +16,7 @@ internal sealed class ToolsSmoke
     {
         ("get_model_context", "{}"),
         ("get_selection", "{}"),
-        ("search_elements", "{\"category\":\"Walls\"}"),
+        ("find_elements", "{\"category\":\"Walls\"}"),
         ("get_element_properties", "{\"elements\":[\"e1\"]}"),
         ("get_active_clash", "{}"),
     };

@@ -43,10 +43,9 @@ internal sealed class RevitToolProvider : IClientToolProvider
         _context = context;
         _cards.Context = context;
         dispatcher.Register("get_selection", _ => OnModel(doc => ModelToolText.Selection(Selected(doc).Select(Info).ToList())), null);
-        dispatcher.Register("search_elements", args => OnModel(doc => Search(doc, args)), null);
+        dispatcher.Register("find_elements", args => OnModel(doc => Search(doc, args)), null);
         dispatcher.Register("select_elements", args => OnModel(doc => SelectElements(doc, args)), null);
-        dispatcher.Register("get_element_properties", args => OnModel(doc => ModelToolText.Properties(
-            (Named(doc, args) is { Count: > 0 } named ? named : Selected(doc)).Select(Properties).ToList())), null);
+        dispatcher.Register("get_element_properties", args => OnModel(doc => ElementProperties(doc, args)), null);
         dispatcher.Register("get_model_context", _ => OnModel(doc => ModelToolText.ModelContext(Context(doc.Document))), null);
         dispatcher.Register("get_active_clash", _ =>
         {
@@ -114,6 +113,17 @@ internal sealed class RevitToolProvider : IClientToolProvider
         if (elements.Count > 0) Select(doc, elements);
         return ModelToolText.SearchResult(elements.Count, elements.Take(ModelToolText.SearchSampleCap).Select(Info).ToList(),
             elements.Count > 0, "ids");
+    }
+
+    /// <summary>The named elements' properties; the selection's only when the call names no elements.</summary>
+    private string ElementProperties(UIDocument doc, JObject args)
+    {
+        if (ModelToolArgs.Strings(args, "elements").Count == 0)
+            return ModelToolText.Properties(Selected(doc).Select(Properties).ToList());
+        var named = Named(doc, args);
+        return named.Count > 0
+            ? ModelToolText.Properties(named.Select(Properties).ToList())
+            : ModelToolText.SearchResult(0, Array.Empty<ModelElementInfo>(), false, "ids");
     }
 
     private async Task<string> ShowClashAsync(JObject args)
