@@ -12,4 +12,6 @@ public interface IViewIsolationPreference
     /// </summary>
     bool HideOther { get; set; }
 
+    /// <summary>Persists the preference.</summary>
+    void Save();
 }

@@ -228,6 +228,14 @@ public partial class ClashInboxView : UserControl
         finally { saveViewNameButton.IsEnabled = !string.IsNullOrWhiteSpace(viewNameBox.Text); }
     }
 
+    // The choice between the discipline and everyone scopes is the view-isolation preference.
+    private void PeopleScopeChip_Click(object sender, RoutedEventArgs e)
+    {
+        if (cardList.IsolationPreference is not { } preference) return;
+        preference.HideOther = sender == disciplineChip;
+        preference.Save();
+    }
+
     private void ClearTags_Click(object sender, RoutedEventArgs e)
     {
         tagsChip.IsChecked = false;
