@@ -600,9 +600,9 @@ namespace LorleVan.Core.Chat
 
                 await RefreshConversationsAsync().ConfigureAwait(false);
 
-                // Compared by reference with the summary that was loaded, so deleting an equal
-                // copy from a refreshed list does not reset the open chat.
-                if (ReferenceEquals(_currentConversation, conversation))
+                // Compared by session id with the open chat, so deleting an equal copy from a
+                // refreshed list also resets the open chat.
+                if (!string.IsNullOrWhiteSpace(conversation.SessionId) && string.Equals(CurrentSessionId, conversation.SessionId, StringComparison.Ordinal))
                 {
                     await InitializeChat().ConfigureAwait(false);
                 }
