@@ -231,7 +231,16 @@ namespace LorleVan.Core.Hosting
 
                 // JObject.Parse only: a typed Deserialize<T> would silently drop every key this
                 // build does not know about the next time the writer rewrote the file.
-                return JObject.Parse(text);
+                using (var jsonReader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None })
+                {
+                    var parsed = JObject.Load(jsonReader);
+                    while (jsonReader.Read())
+                    {
+                        if (jsonReader.TokenType != JsonToken.Comment)
+                            throw new JsonReaderException("Additional text found after the session object.");
+                    }
+                    return parsed;
+                }
             }
             catch (FileNotFoundException)
             {
