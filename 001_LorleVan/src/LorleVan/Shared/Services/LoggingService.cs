@@ -13,7 +13,7 @@ public class LoggingService
     /// </summary>
     public static bool HostConfiguresLogging { get; set; }
 
-    public Logger Logger { get; set; }
+    public Logger Logger { get; set; } = LogManager.GetCurrentClassLogger();
 
     public LoggingService()
     {
