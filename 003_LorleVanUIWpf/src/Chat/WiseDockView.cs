@@ -11,6 +11,7 @@ using LorleVan.Core.Hosting;
 using LorleVan.Core.Inbox;
 using LorleVan.Shared.Localization;
 using LorleVan.Shared.Models;
+using LorleVan.Shared.Services;
 using LorleVan.UI.Wpf.Inbox;
 using IxlaZo.Shared;
 using IxlaZo.Shared.Assistant;
@@ -42,6 +43,11 @@ public partial class WiseDockView : UserControl
             var url = !string.IsNullOrEmpty(card.WebUrl)
                 ? card.WebUrl
                 : ApiEndpoints.WebBaseUrl + "/my/clash-sets/" + card.ClashSetId;
+            if (!UpdateUrl.TryGetHttpUri(url, out _))
+            {
+                Logger.Warn("Not opening clash set URL without an http(s) scheme: {Url}", url);
+                return;
+            }
             try
             {
                 Logger.Debug("Opening clash set URL: {Url}", url);
