@@ -88,6 +88,8 @@ namespace LorleVan.UI.Wpf.Controls
 
                 combo.AddHandler(TextBoxBase.TextChangedEvent, (TextChangedEventHandler)OnTextChanged);
                 combo.DropDownClosed += OnDropDownClosed;
+                combo.Loaded += OnComboLoaded;
+                combo.Unloaded += OnComboUnloaded;
                 ItemsSourceDescriptor.AddValueChanged(combo, OnItemsSourceChanged);
                 UseOwnView(combo);
             }
@@ -98,6 +100,8 @@ namespace LorleVan.UI.Wpf.Controls
                 ItemsSourceDescriptor.RemoveValueChanged(combo, OnItemsSourceChanged);
                 combo.RemoveHandler(TextBoxBase.TextChangedEvent, (TextChangedEventHandler)OnTextChanged);
                 combo.DropDownClosed -= OnDropDownClosed;
+                combo.Loaded -= OnComboLoaded;
+                combo.Unloaded -= OnComboUnloaded;
                 ClearFilter(combo);
             }
         }
@@ -105,6 +109,19 @@ namespace LorleVan.UI.Wpf.Controls
         private static void OnItemsSourceChanged(object? sender, EventArgs e)
         {
             UseOwnView((ComboBox)sender!);
+        }
+
+        private static void OnComboLoaded(object sender, RoutedEventArgs e)
+        {
+            var combo = (ComboBox)sender;
+            ItemsSourceDescriptor.RemoveValueChanged(combo, OnItemsSourceChanged);
+            ItemsSourceDescriptor.AddValueChanged(combo, OnItemsSourceChanged);
+            UseOwnView(combo);
+        }
+
+        private static void OnComboUnloaded(object sender, RoutedEventArgs e)
+        {
+            ItemsSourceDescriptor.RemoveValueChanged((ComboBox)sender, OnItemsSourceChanged);
         }
 
         private static void UseOwnView(ComboBox combo)
@@ -121,7 +138,7 @@ namespace LorleVan.UI.Wpf.Controls
                 ? new System.Windows.Data.ListCollectionView(list)
                 : new CollectionView(source);
             combo.SetValue(OwnViewProperty, view);
-            combo.ItemsSource = view;
+            combo.SetCurrentValue(ItemsControl.ItemsSourceProperty, view);
         }
 
         /// <summary>
