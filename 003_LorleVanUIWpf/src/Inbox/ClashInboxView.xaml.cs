@@ -28,6 +28,8 @@ public partial class ClashInboxView : UserControl
     private static readonly NLog.Logger Logger = LogManager.GetCurrentClassLogger();
     // Which saved view the inline name row is renaming - null while it is saving a new one
     private string _renamingViewId;
+    // True while a save or rename of the name row is awaiting
+    private bool _savingViewName;
 
     public ClashInboxView()
     {
@@ -207,8 +209,9 @@ public partial class ClashInboxView : UserControl
         // against the presenter that started it.
         var presenter = Presenter;
         var name = viewNameBox.Text;
-        if (presenter == null || string.IsNullOrWhiteSpace(name)) return;
+        if (_savingViewName || presenter == null || string.IsNullOrWhiteSpace(name)) return;
         // Disabled while saving so Enter and the Save button cannot store the same view twice.
+        _savingViewName = true;
         saveViewNameButton.IsEnabled = false;
         try
         {
@@ -225,7 +228,11 @@ public partial class ClashInboxView : UserControl
             // Leave the row open, so the name is not lost
             Logger.Warn(ex, "Saving an inbox view failed");
         }
-        finally { saveViewNameButton.IsEnabled = !string.IsNullOrWhiteSpace(viewNameBox.Text); }
+        finally
+        {
+            _savingViewName = false;
+            saveViewNameButton.IsEnabled = !string.IsNullOrWhiteSpace(viewNameBox.Text);
+        }
     }
 
     // The choice between the discipline and everyone scopes is the view-isolation preference.
