@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LorleVan.Core.Inbox;
+using LorleVan.Shared.Services;
 using LorleVan.UI.Wpf.Themes;
 using IxlaZo.Shared.Assistant;
 using NLog;
@@ -645,6 +646,11 @@ public partial class AssistantChatView : UserControl
 
     private static void OpenUrl(string url)
     {
+        if (!UpdateUrl.TryGetHttpUri(url, out _))
+        {
+            Logger.Warn("Not opening {Url} without an http(s) scheme", url);
+            return;
+        }
         try
         {
             Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
