@@ -649,6 +649,7 @@ public partial class WiseDockView : UserControl
     private async void newChatButton_Click(object sender, RoutedEventArgs e)
     {
         Logger.Debug("New chat button clicked");
+        if (chatViewModel == null) return;
         // Fresh chat, fresh scope: a new conversation is blank-first like a new session, so it
         // shows the clash set picker rather than carrying the current set's context.
         chatViewModel.CurrentSessionId = string.Empty;
