@@ -18,15 +18,6 @@ public class InboxPresenterTests : IClassFixture<StubServer>
         return inbox;
     }
 
-    private static async Task Eventually(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 20)
-        {
-            Assert.True(waited < 5000, "The condition did not come true.");
-            await Task.Delay(20);
-        }
-    }
-
     private static IEnumerable<int?> Numbers(InboxPresenter inbox) => inbox.List.Cards.Select(c => c.ClashNumber);
 
     private static ClashCardElementRef ElementOf(int number) => new("src-mep", (100000 + number).ToString());

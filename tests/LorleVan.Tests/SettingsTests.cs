@@ -49,6 +49,9 @@ public class SettingsTests
             Assert.False(store.MigrateOnce("Production", new[] { "Email" }, _ => "other@harbour.test"));
             store.Write("Production", "Email", "bo@harbour.test");
             Assert.Equal(("kept", "bo@harbour.test"), ((string?)JObject.Parse(File.ReadAllText(file))["future"], store.Read("Production", "Email")));
+            // A time stored as text reads back as that text, not as a date in another format.
+            store.Write("Production", "SavedUtc", "2026-12-14T04:25:00.1234567Z");
+            Assert.Equal("2026-12-14T04:25:00.1234567Z", store.Read("Production", "SavedUtc"));
             File.WriteAllText(file, "{ truncated");
             Assert.Null(store.Read("Production", "Email"));
         }

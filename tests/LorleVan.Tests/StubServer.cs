@@ -54,6 +54,15 @@ public sealed class StubServer : IDisposable
         Assert.True((await Global.LoginInteractivelyAsync(email, "secret")).Success);
     }
 
+    public static async Task Eventually(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            Assert.True(waited < 5000, "The condition did not come true.");
+            await Task.Delay(20);
+        }
+    }
+
     public void Dispose()
     {
         Global.ClearSession();
