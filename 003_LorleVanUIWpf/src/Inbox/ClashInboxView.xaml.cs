@@ -34,7 +34,7 @@ public partial class ClashInboxView : UserControl
     public ClashInboxView()
     {
         InitializeComponent();
-        // #9846: the client paginates locally, so the pull happens here rather than in the
+        // The client paginates locally, so the pull happens here rather than in the
         // list - which is why the shared list needs no client knowledge.
         cardList.CardsLoadMoreRequested += list => Run(() => Presenter?.LoadMoreAsync() ?? Task.CompletedTask);
         cardList.CardsRefreshRequested += RunRefresh;
@@ -92,7 +92,7 @@ public partial class ClashInboxView : UserControl
     /// <summary>
     /// Carries the host's selection into the repository call, for the selection filter.
     /// <para>The selection lives on the model, and the repository works below that layer - so the host
-    /// pushes it through this call rather than the repository reaching up for it (#9846).</para>
+    /// pushes it through this call rather than the repository reaching up for it.</para>
     /// </summary>
     public void SetHostSelection(IReadOnlyCollection<ClashCardElementRef> selection)
         => Presenter?.SetHostSelection(selection);
@@ -109,7 +109,7 @@ public partial class ClashInboxView : UserControl
         CwThemeManager.Apply(cardList, theme);
     }
 
-    // An ordering change is a new list - favouring the bottom of an old one is wrong (#9849 F1)
+    // An ordering change is a new list - favouring the bottom of an old one is wrong
     private void Presenter_ListReplaced() => cardList.ScrollToTop();
 
     // The host's copy-back path sets SearchText programmatically - the text box follows, without feeding back.
@@ -119,7 +119,7 @@ public partial class ClashInboxView : UserControl
         // fall through to the search comparison.
         if (e.PropertyName == "Compact")
         {
-            // The shape swap changes every row's height, so pin the card the user is looking at (#9879 F2)
+            // The shape swap changes every row's height, so pin the card the user is looking at
             cardList.KeepCardInPlace();
             return;
         }
@@ -132,7 +132,7 @@ public partial class ClashInboxView : UserControl
             searchBox.Text = search;
     }
 
-    // --- Saved views (#9847) ---
+    // --- Saved views ---
 
     private void ApplyView_Click(object sender, RoutedEventArgs e)
     {
@@ -249,7 +249,7 @@ public partial class ClashInboxView : UserControl
         Run(() => Presenter?.ClearTagsAsync() ?? Task.CompletedTask);
     }
 
-    // #9846: Enter/Escape commit and clear, and the term goes to the repository - every clash
+    // Enter/Escape commit and clear, and the term goes to the repository - every clash
     // reachable, not only the loaded page.
     private void SearchBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
@@ -304,7 +304,7 @@ public partial class ClashInboxView : UserControl
     private async void RunRefresh(ClashCardListItem list)
     {
         if (Presenter == null) return;
-        // #9846: refreshing is throttled, so the control shows the wait rather than leaving a dead click
+        // Refreshing is throttled, so the control shows the wait rather than leaving a dead click
         list.IsRefreshing = true;
         try { await Presenter.RefreshChangesAsync(); }
         catch (Exception ex) { Logger.Warn(ex, "Inbox refresh failed"); }

@@ -15,14 +15,14 @@ namespace LorleVan.Shared.Models
     /// property must resolve to KEEP here, where the importing model supplies it,
     /// rather than falling back to the fixed "other" sentinel the import parser uses
     /// for a matrix-set an operator wrote by hand. <see cref="SourceProperty"/> has no
-    /// bearing yet: resolving class and discipline by named property is still Phase 7.
+    /// bearing yet: resolving class and discipline by named property is still to come.
     /// A mapping with this off is older/simpler by design — see AC_ASSIGN_CODE_STRATEGY.md.
     ///
     /// This is a faithful stash of what the import-mapping dialog had configured when
     /// the matrix was applied, including mappings that were NOT used for this particular
-    /// import: Phase 1's role for it is restoring the dialog's saved per-matrix state,
-    /// not driving the next import. Spec §Reimport: matching a changed scan back to this
-    /// matrix by property values is a later phase — until then, the dialog reuses a
+    /// import: its role is restoring the dialog's saved per-matrix state,
+    /// not driving the next import. Matching a changed scan back to this
+    /// matrix by property values is not done yet — until then, the dialog reuses a
     /// remembered mapping only when the new scan's variants already match it.
     ///
     /// Everything here is a likely-manual input. A value the live scan happens not to
@@ -62,7 +62,7 @@ namespace LorleVan.Shared.Models
 
         /// <summary>
         /// Deferred: the source property holding class/discipline when neither is
-        /// derivable from the source name (Phase 7). Unused until then.
+        /// derivable from the source name. Unused so far.
         /// </summary>
         [JsonProperty("sourceProperty", NullValueHandling = NullValueHandling.Ignore)]
         public PropertyKey SourceProperty { get; set; }
