@@ -309,7 +309,7 @@ namespace LorleVan.Core.Inbox
 
         public bool HasCurrentModel { get { return _currentSourceIdentity != null; } }
 
-        public ClashCardQueryRequest ToQuery(string clashSetId, IReadOnlyCollection<ClashCardElementRef> selection, int page = 1, int pageSize = 25)
+        public ClashCardQueryRequest ToQuery(string clashSetId, IReadOnlyCollection<ClashCardElementRef> selection, int page = 1, int pageSize = DefaultPageSize)
         {
             var request = new ClashCardQueryRequest
             {
