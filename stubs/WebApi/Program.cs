@@ -461,7 +461,8 @@ app.MapGet("/clashsets/{setId}/matrix-assignment", (string setId) => store.Sets.
 app.MapPost("/clashsets/matrix-assignment/validate", async (HttpRequest req) =>
 {
     var matrixId = (string)(await Body<JObject>(req))["matrixId"];
-    return Json(new { protocolVersion = 1, valid = matrixId == null || Store.Matrices.ContainsKey(matrixId) });
+    // The default choice has nothing to check, so its reply carries no verdict.
+    return Json(new { protocolVersion = 1, valid = matrixId == null ? (bool?)null : Store.Matrices.ContainsKey(matrixId) });
 });
 app.MapMethods("/clashsets/{setId}/matrix/{matrixId?}", new[] { "PUT", "DELETE" }, (HttpContext ctx, string setId, string? matrixId) =>
 {

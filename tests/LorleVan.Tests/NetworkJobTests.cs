@@ -295,6 +295,8 @@ public class PublishJobTests : IClassFixture<StubServer>
         Assert.Equal("m-1", stage.Baseline!.MatrixId);
         var set = (await Global.ApiClient.GetAllClashSetsAsync()).Sets.Single();
         Assert.Equal("Structure first", set.MatrixName);
+        // A reply with no verdict, as for the default choice, counts as valid.
+        await runner.PrepareAsync(PreparedMatrixChoiceMode.Default, null, null, "p-1", new PreparedMatrixStage(), () => Task.CompletedTask, default);
     }
 
     [Fact]

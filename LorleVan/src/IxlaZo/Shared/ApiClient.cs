@@ -563,7 +563,7 @@ namespace IxlaZo.Shared
             RequireMatrixProtocol(json);
             // A missing or null "valid" flag counts as valid. Only an explicit false rejects the
             // matrix.
-            if (!(bool?)json["valid"] ?? true)
+            if (!((bool?)json["valid"] ?? true))
             {
                 throw new InvalidOperationException("This matrix is unavailable for the destination. Choose another matrix or use the default choice.");
             }
