@@ -102,6 +102,7 @@ public class SettingsTests
         Assert.Equal(("Element-ID", "Element ID"), (GetPrimaryPropertyName(PropertyType.ElementId, "de"), GetPrimaryPropertyName(PropertyType.ElementId, "sv")));
         Assert.Equal(PropertyType.Level, IdentifyPropertyType("Niveau de base", "fr"));
         Assert.Equal(PropertyType.ElementName, IdentifyPropertyType("File Name", "en"));
+        Assert.Equal(PropertyType.Family, IdentifyPropertyType("Family", "en"));
         Assert.Null(IdentifyPropertyType("Zzz", "en"));
         Assert.False(PropertyNameHelper.IsLanguageSupported("PT-BR"));
     }

@@ -382,8 +382,7 @@ namespace LorleVan.Shared.Localization
         /// <returns>是否匹配</returns>
         public static bool IsPropertyNameMatch(string propertyName, PropertyType propertyType, string languageCode = null)
         {
-            // This guard is needed before the containment pass. IndexOf with an empty search
-            // string returns 0, so an empty label would otherwise match the first type.
+            // An empty or null label matches no type.
             if (string.IsNullOrEmpty(propertyName))
                 return false;
 
@@ -404,11 +403,10 @@ namespace LorleVan.Shared.Localization
                 // 包含匹配（用于处理复合属性名称，如 "厂商 - 商务和身份数据.manufacturer"）
                 foreach (var name in propertyNames)
                 {
-                    // Containment is checked in both directions and ignores case. "Base Level
-                    // Offset" contains "Level", and "ID" is contained in "Element ID". Short
-                    // entries such as "ID", "Name" or "Type" therefore match many longer labels.
-                    if (propertyName.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                        name.IndexOf(propertyName, StringComparison.OrdinalIgnoreCase) >= 0)
+                    // Containment ignores case and goes one way: the label must contain the
+                    // entry, so "Base Level Offset" contains "Level", while a short label such as
+                    // "Family" is not taken for the longer entry "Family and Type".
+                    if (propertyName.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
                         return true;
                 }
 
